@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Linq;
+using MirageVoces;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MirageVoces.Tests;
+
+/// The scene of stubs/ with the plug-in loaded once for the whole run, as the example does.
+internal static class Juego
+{
+    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "miragevoces-" + Guid.NewGuid().ToString("N"));
+    internal static readonly Scene Scene = Start();
+
+    private static Scene Start()
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "valnorio.miragevoces.cfg"),
+            "[Grabacion]\nUmbral de voz = 0.01\nDuracion minima (s) = 0.5\n\n[Whisper en vivo]\n# sin servidor salvo en su prueba\nActivado = false\n");
+        return Scene.Start(Root, typeof(Plugin));
+    }
+
+    /// Game seconds through the stand-in's frame loop; time only moves forward.
+    internal static void Run(float seconds)
+    {
+        for (float t = 0; t < seconds; t += 0.05f) Engine.Frame(0.05f);
+    }
+
+    internal static void Revive(GameNetcodeStuff.PlayerControllerB player)
+    {
+        player.isPlayerDead = false;
+        player.isPlayerControlled = true;
+        if (player.deadBody != null) UnityEngine.Object.Destroy(player.deadBody.gameObject);
+        player.deadBody = null;
+    }
+
+    internal static string Mirage(params string[] parts) => Path.Combine(new[] { Root, "Mirage" }.Concat(parts).ToArray());
+
+    /// Lines shown from this mark on.
+    internal static string[] Since(int mark)
+    {
+        lock (Engine.Shown) return Engine.Shown.Skip(mark).ToArray();
+    }
+
+    internal static int Mark()
+    {
+        lock (Engine.Shown) return Engine.Shown.Count;
+    }
+
+    internal static float[] Tone(float seconds, int rate = 48000) =>
+        Enumerable.Range(0, (int)(seconds * rate)).Select(i => 0.3f * (float)Math.Sin(2 * Math.PI * 220 * i / rate)).ToArray();
+
+    /// A 16-bit mono WAV of a tone, as Mirage Voces writes its phrases.
+    internal static void Wav(string path, float seconds, int rate = 16000)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        short[] pcm = Tone(seconds, rate).Select(s => (short)(s * 32767)).ToArray();
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF"u8.ToArray()); w.Write(36 + pcm.Length * 2); w.Write("WAVEfmt "u8.ToArray());
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8.ToArray()); w.Write(pcm.Length * 2);
+        foreach (short s in pcm) w.Write(s);
+    }
+}
