@@ -266,7 +266,7 @@ namespace UnityEngine
             g.destroyed = true;
             g.components.ForEach(x => x.destroyed = true);
             Objects.Remove(g);
-            foreach (GameObject child in Objects.Where(o => o.transform.parent?.gameObject == g).ToList()) Destroy(child, 0f);
+            foreach (GameObject child in Objects.Where(o => ReferenceEquals(o.transform.parent?.gameObject, g)).ToList()) Destroy(child, 0f);
         }
 
         internal static void Call(Component target, string name)

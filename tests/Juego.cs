@@ -18,8 +18,18 @@ internal static class Juego
     private static Scene Start()
     {
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+        Directory.CreateDirectory(Mirage("Centralizado", "Activas", "76561198000000003"));
+        Directory.CreateDirectory(Mirage("Recording"));
         File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "valnorio.miragevoces.cfg"),
             "[Grabacion]\nUmbral de voz = 0.01\nDuracion minima (s) = 0.5\n\n[Whisper en vivo]\n# sin servidor salvo en su prueba\nActivado = false\n");
+        File.WriteAllText(Mirage("Centralizado", "jugadores.json"), "{\n  \"76561198000000009\": \"Viejo\"\n}\n");
+        // What Mirage Voces would have curated: Mati is 76561198000000002, Lucia 76561198000000003.
+        foreach (string f in new[] { "yo/llamada__ven", "yo/seguir__sigueme", "76561198000000002/grito__aah", "76561198000000002/nombre__valnorio",
+            "76561198000000003/llamada__oye", "76561198000000003/ayuda__socorro" })
+            Wav(Mirage("Centralizado", "Efectos", f + ".wav"), 1f);
+        File.WriteAllText(Mirage("Centralizado", "Efectos", "nombres.txt"), "76561198000000002/nombre__valnorio|Valnorio\n");
+        foreach (string f in new[] { "Centralizado/Activas/76561198000000003/oye", "Centralizado/Activas/76561198000000003/socorro", "Recording/ven" })
+            File.WriteAllText(Mirage(f + ".opus"), "opus");
         return Scene.Start(Root, typeof(Plugin));
     }
 
@@ -35,6 +45,15 @@ internal static class Juego
         player.isPlayerControlled = true;
         if (player.deadBody != null) UnityEngine.Object.Destroy(player.deadBody.gameObject);
         player.deadBody = null;
+    }
+
+    /// Leaves the moon and lands again, as the ship does: the timers of the night start over.
+    internal static void Land()
+    {
+        Scene.Round.inShipPhase = true;
+        Run(0.5f);
+        Scene.Round.inShipPhase = false;
+        Run(0.5f);
     }
 
     internal static string Mirage(params string[] parts) => Path.Combine(new[] { Root, "Mirage" }.Concat(parts).ToArray());

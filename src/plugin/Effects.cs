@@ -365,8 +365,10 @@ namespace MirageVoces
             PlayerControllerB p = speakers[random.Next(speakers.Count)];
             string[] cats = DoorCats;
             if (DoorNear(round, target, p, cats))
+            {
                 Plugin.Log.LogInfo("[efecto] voz de " + p.playerUsername + " tras una puerta cerca de " + target.playerUsername + ".");
-            Events.Log("puerta", p.playerUsername, target.playerUsername, null, null);
+                Events.Log("puerta", p.playerUsername, target.playerUsername, null, null);
+            }
         }
 
         /// A voice from beyond the door nearest the listener. False if no closed door is near.
@@ -557,7 +559,7 @@ namespace MirageVoces
             }
             string root = Path.Combine(Plugin.MirageDir, "Centralizado");
             Read(Path.Combine(root, "Respuestas", "nombres.txt"), Path.Combine(root, "Respuestas"), ".wav", true);
-            Read(Path.Combine(root, "Efectos", "nombres.txt"), Path.Combine(root, "Efectos"), "", false);
+            Read(Path.Combine(root, "Efectos", "nombres.txt"), Path.Combine(root, "Efectos"), ".wav", false);
             return found;
         }
 
