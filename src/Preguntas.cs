@@ -33,7 +33,7 @@ namespace MirageVoces
             bool nombre = resto.Count < words.Length;
             bool relleno = resto.All(w => Fillers.Contains(w));
             if (nombre && relleno) return Intent.Llamada;
-            if (!nombre && words.Length <= 3 && words.Any(w => Greetings.Contains(w)) && relleno)
+            if (!nombre && words.Length <= 3 && words.Any(w => Greetings.Contains(w)) && resto.All(w => Fillers.Contains(w) || Greetings.Contains(w)))
                 return Intent.Saludo;
             return Intent.None;
         }

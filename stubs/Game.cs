@@ -133,11 +133,9 @@ public class EnemyAI : NetworkBehaviour
 public class FlowermanAI : EnemyAI
 {
     public bool inKillAnimation, carryingPlayerBody;
-    public float angerTime;
 
     public void EnterAngerModeServerRpc(float angerTime)
     {
-        this.angerTime = angerTime;
         currentBehaviourStateIndex = 2;
         Engine.Show($"[juego] el Bracken se enfada durante {angerTime:0} s");
     }

@@ -42,7 +42,7 @@ public class Scene
         NetworkManager.Singleton = Network;
         Hud = new GameObject("HUDManager").AddComponent<HUDManager>();
         Rounds = new GameObject("RoundManager").AddComponent<RoundManager>();
-        Rounds.insideAINodes = new[] { Node(20, 0), Node(0, 25), Node(-30, 0), Node(5, 5) };
+        Rounds.insideAINodes = new[] { Node(20, 0), Node(0, 25), Node(-30, 0), Node(10, 5) };
         Rounds.outsideAINodes = new[] { Node(100, 0), Node(120, 0) };
 
         Host = Player(0, 76561198000000001, "Valnorio", new Vector3(0, 0, 0));

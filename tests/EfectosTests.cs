@@ -13,10 +13,13 @@ public class EfectosTests
 {
     private static Scene S => Juego.Scene;
 
+    public EfectosTests() => Assert.NotNull(Juego.Scene); // loads the plug-in on the first test
+
     [Fact] // J3
     public void LosFicherosDeJugadoresSeMantienen()
     {
         PlayerControllerB mati = S.Friends[0], lucia = S.Friends[1];
+        Juego.Run(1.5f);
         try
         {
             mati.playerUsername = "Ma\"ti\\";
@@ -167,23 +170,20 @@ public class EfectosTests
     [Fact] // J9
     public void CadaEfectoLlegaALosClientes()
     {
-        Juego.Run(1);
+        var messages = S.Network.CustomMessagingManager.Sent;
+        const string played = "[audio] MirageVoces.Efecto suena MirageVoces (1.00 s, 16000 Hz) en (5.0, 1.0, 5.0) vol 0.90";
+        int mark = Juego.Mark(), sent = messages.Count;
         Assert.True(Effects.PointClip(new Vector3(5, 1, 5), S.Friends[1], Effects.ReadWavFile(Juego.Mirage("Centralizado", "Efectos", "76561198000000003", "llamada__oye.wav"))));
+        Assert.Equal("MirageVoces.Efecto", messages[sent].Name);
+        S.Network.CustomMessagingManager.Receive(messages[sent].Name, 0, messages[sent].Data); // the host doesn't play it twice
         Juego.Run(1.5f);
-        var sent = S.Network.CustomMessagingManager.Sent.Last();
-        Assert.Equal("MirageVoces.Efecto", sent.Name);
-        string onHost = Engine.Shown.Last(l => l.StartsWith("[audio] MirageVoces.Efecto suena MirageVoces"));
-
-        int mark = Juego.Mark();
-        S.Network.CustomMessagingManager.Receive(sent.Name, 0, sent.Data); // the host doesn't play it twice
-        Juego.Run(1.5f);
-        Assert.DoesNotContain(Juego.Since(mark), l => l.StartsWith("[audio] "));
+        Assert.Single(Juego.Since(mark), l => l.StartsWith(played));
         try
         {
             S.Network.IsHost = false;
-            S.Network.CustomMessagingManager.Receive(sent.Name, 0, sent.Data);
+            S.Network.CustomMessagingManager.Receive(messages[sent].Name, 0, messages[sent].Data);
             Juego.Run(1.5f);
-            Assert.Contains(onHost, Juego.Since(mark));
+            Assert.Equal(2, Juego.Since(mark).Count(l => l.StartsWith(played)));
         }
         finally
         {

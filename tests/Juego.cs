@@ -24,11 +24,15 @@ internal static class Juego
             "[Grabacion]\nUmbral de voz = 0.01\nDuracion minima (s) = 0.5\n\n[Whisper en vivo]\n# sin servidor salvo en su prueba\nActivado = false\n");
         File.WriteAllText(Mirage("Centralizado", "jugadores.json"), "{\n  \"76561198000000009\": \"Viejo\"\n}\n");
         // What Mirage Voces would have curated: Mati is 76561198000000002, Lucia 76561198000000003.
-        foreach (string f in new[] { "yo/llamada__ven", "yo/seguir__sigueme", "76561198000000002/grito__aah", "76561198000000002/nombre__valnorio",
-            "76561198000000003/llamada__oye", "76561198000000003/ayuda__socorro" })
-            Wav(Mirage("Centralizado", "Efectos", f + ".wav"), 1f);
+        foreach (string f in new[] { "Efectos/yo/llamada__ven", "Efectos/yo/seguir__sigueme", "Efectos/76561198000000002/grito__aah",
+            "Efectos/76561198000000002/nombre__valnorio", "Efectos/76561198000000003/llamada__oye", "Efectos/76561198000000003/ayuda__socorro" }
+            .Concat(new[] { "acecho", "pillado", "persecucion", "muerte", "arrastre" }.Select(m => "Monstruos/Bracken/" + m + "/" + m)))
+            Wav(Mirage("Centralizado", f + ".wav"), 1f);
         File.WriteAllText(Mirage("Centralizado", "Efectos", "nombres.txt"), "76561198000000002/nombre__valnorio|Valnorio\n");
-        foreach (string f in new[] { "Centralizado/Activas/76561198000000003/oye", "Centralizado/Activas/76561198000000003/socorro", "Recording/ven" })
+        foreach (string f in new[] { "76561198000000003/aqui__estoy", "76561198000000002/aqui__voy" })
+            Wav(Mirage("Centralizado", "Respuestas", f + ".wav"), 1f);
+        foreach (string f in new[] { "Centralizado/Activas/76561198000000003/oye", "Centralizado/Activas/76561198000000003/socorro", "Recording/ven",
+            "Centralizado/Respuestas/76561198000000003/aqui__estoy", "Centralizado/Respuestas/76561198000000002/aqui__voy" })
             File.WriteAllText(Mirage(f + ".opus"), "opus");
         return Scene.Start(Root, typeof(Plugin));
     }
@@ -36,7 +40,9 @@ internal static class Juego
     /// Game seconds through the stand-in's frame loop; time only moves forward.
     internal static void Run(float seconds)
     {
+        int mark = Mark();
         for (float t = 0; t < seconds; t += 0.05f) Engine.Frame(0.05f);
+        Assert.DoesNotContain(Since(mark), l => l.Contains("Error en MirageVoces"));
     }
 
     internal static void Revive(GameNetcodeStuff.PlayerControllerB player)
@@ -56,6 +62,10 @@ internal static class Juego
         Run(0.5f);
     }
 
+    /// The event log's lines of one kind.
+    internal static string[] Events(string kind) =>
+        File.ReadAllLines(Mirage("Centralizado", "eventos.jsonl")).Where(l => l.Contains("\"tipo\": \"" + kind + "\"")).ToArray();
+
     internal static string Mirage(params string[] parts) => Path.Combine(new[] { Root, "Mirage" }.Concat(parts).ToArray());
 
     /// Lines shown from this mark on.
@@ -63,6 +73,9 @@ internal static class Juego
     {
         lock (Engine.Shown) return Engine.Shown.Skip(mark).ToArray();
     }
+
+    /// Lines shown from this mark on that say this.
+    internal static string[] Said(int mark, string what) => Since(mark).Where(l => l.Contains(what)).ToArray();
 
     internal static int Mark()
     {

@@ -117,9 +117,10 @@ namespace MirageVoces {
 
             DeadBodyInfo body = d.Player.deadBody;
             Vector3 origin = body != null && !body.deactivated ? body.transform.position + Vector3.up * 0.5f : d.Where + Vector3.up;
-            if (Effects.PointClip(origin, d.Player, Effects.ReadWavFile(clip)))
+            if (Effects.PointClip(origin, d.Player, Effects.ReadWavFile(clip))) {
                 Plugin.Log.LogInfo($"[ultimas] el cadaver de {d.Player.playerUsername} repite lo ultimo que dijo: {Path.GetFileName(clip)}");
-            Events.Log("ultimas", d.Player.playerUsername, null, "su cadaver", clip);
+                Events.Log("ultimas", d.Player.playerUsername, null, "su cadaver", clip);
+            }
         }
 
         // --- el que se queda solo ---
