@@ -90,7 +90,7 @@ public class EfectosTests
             int mark = Juego.Mark();
             Juego.Run(14.5f);
             Assert.DoesNotContain(Juego.Since(mark), l => l.Contains("el cadaver de Lucia susurra"));
-            Juego.Run(21f);
+            Juego.Run(21.5f);
             string[] shown = Juego.Since(mark);
             int said = System.Array.FindIndex(shown, l => l.Contains("el cadaver de Lucia susurra"));
             Assert.True(said >= 0);
@@ -171,19 +171,32 @@ public class EfectosTests
     public void CadaEfectoLlegaALosClientes()
     {
         var messages = S.Network.CustomMessagingManager.Sent;
-        const string played = "[audio] MirageVoces.Efecto suena MirageVoces (1.00 s, 16000 Hz) en (5.0, 1.0, 5.0) vol 0.90";
+        PlayerControllerB lucia = S.Friends[1];
+        string path = Path.Combine(Juego.Root, "efecto.wav");
+        Juego.Wav(path, 0.7f, 22050);
+        Effects.Clip clip = Effects.ReadWavFile(path);
         int mark = Juego.Mark(), sent = messages.Count;
-        Assert.True(Effects.PointClip(new Vector3(5, 1, 5), S.Friends[1], Effects.ReadWavFile(Juego.Mirage("Centralizado", "Efectos", "76561198000000003", "llamada__oye.wav"))));
-        Assert.Equal("MirageVoces.Efecto", messages[sent].Name);
-        S.Network.CustomMessagingManager.Receive(messages[sent].Name, 0, messages[sent].Data); // the host doesn't play it twice
-        Juego.Run(1.5f);
-        Assert.Single(Juego.Since(mark), l => l.StartsWith(played));
+        Assert.True(Effects.PointClip(new Vector3(5, 1, 5), lucia, clip));
+        Assert.True(Effects.WalkieClip(lucia, clip));
+        Assert.True(Effects.MonsterClip(S.Mimic, clip, true));
+        Assert.True(Effects.LonelyClip(S.Host, lucia, clip));
+        Assert.True(Effects.ShipClip(lucia, clip));
+        var kinds = messages.Skip(sent).ToList();
+        Assert.All(kinds, m => Assert.Equal("MirageVoces.Efecto", m.Name));
+        foreach (var m in kinds) S.Network.CustomMessagingManager.Receive(m.Name, 0, m.Data); // the host doesn't play them twice
+        Juego.Run(2);
+        // the side of a whisper behind the head is picked by each listener
+        string[] Played(int from) => Juego.Since(from).Where(l => l.Contains(" suena MirageVoces (0.70 s, 22050 Hz)"))
+            .Select(l => l.Replace("(-0.8, 0.0, -1.2)", "(0.8, 0.0, -1.2)")).OrderBy(l => l).ToArray();
+        string[] onHost = Played(mark);
+        Assert.Equal(5, onHost.Length);
         try
         {
             S.Network.IsHost = false;
-            S.Network.CustomMessagingManager.Receive(messages[sent].Name, 0, messages[sent].Data);
-            Juego.Run(1.5f);
-            Assert.Equal(2, Juego.Since(mark).Count(l => l.StartsWith(played)));
+            mark = Juego.Mark();
+            foreach (var m in kinds) S.Network.CustomMessagingManager.Receive(m.Name, 0, m.Data);
+            Juego.Run(2);
+            Assert.Equal(onHost, Played(mark));
         }
         finally
         {

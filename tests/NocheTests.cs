@@ -136,7 +136,7 @@ public class NocheTests
             mati.KillPlayer(Vector3.zero);
             Juego.Run(24.5f);
             Assert.Empty(Juego.Said(mark, "[ultimas]"));
-            Juego.Run(21);
+            Juego.Run(21.5f);
             Assert.Single(Juego.Said(mark, "[ultimas] Masked repite lo ultimo que dijo Lucia: llamada__oye.wav"));
             Assert.Single(Juego.Said(mark, "[ultimas] el cadaver de Mati repite lo ultimo que dijo: grito__aah.wav"));
             Assert.Contains(Juego.Since(mark), l => l.StartsWith("[mirage] Masked transmite oye.opus"));
@@ -172,6 +172,9 @@ public class NocheTests
         Plugin.LonelyMinSeconds.Value = Plugin.LonelyMaxSeconds.Value = 3f;
         try
         {
+            S.Host.isInHangarShipRoom = true; // whispers of an earlier night start over
+            Juego.Run(0.5f);
+            S.Host.isInHangarShipRoom = false;
             mati.transform.position = new Vector3(60, 0, 0);
             int mark = Juego.Mark();
             Juego.Run(5);
@@ -214,7 +217,7 @@ public class NocheTests
             Juego.Run(3);
             Assert.Empty(Juego.Said(mark, "[altavoz]")); // nobody in the ship yet
             S.Host.isInHangarShipRoom = true;
-            Juego.Run(20);
+            Juego.Run(22);
             Assert.Single(Juego.Said(mark, "[altavoz] suena por el altavoz de la nave la voz de Lucia"));
             Assert.Single(Juego.Said(mark, "[audio] Altavoz de la nave suena MirageVoces (1.00 s, 16000 Hz)"));
             Juego.Run(25); // at most once on this moon

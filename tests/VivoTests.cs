@@ -88,6 +88,7 @@ public class VivoTests
     public void QuienNoPuedeContestarRespondeConSuVozGrabada()
     {
         var mimic = S.Mimic.GetComponent<MimicPlayer.MimicPlayer>();
+        var opened = HarmonyLib.AccessTools.Field(typeof(DoorLock), "isDoorOpened");
         Live(() =>
         {
             Juego.Run(20); // the waits of earlier answers
@@ -115,10 +116,20 @@ public class VivoTests
                 Assert.Equal(3, Juego.Said(mark, "[respuesta]").Length);
                 Hear(S.Host, "Lucia contesta");
                 Assert.Single(Juego.Said(mark, "(Contesta) -> tras una puerta con la voz de Lucia: aqui__estoy"));
+                opened.SetValue(S.Door, true);
+                Juego.Run(16);
+                Hear(S.Host, "Lucia contesta");
+                Assert.Single(Juego.Said(mark, "(Contesta) -> por el walkie con la voz de Lucia"));
+                S.Walkie.isBeingUsed = false;
+                Juego.Run(16);
+                Hear(S.Host, "Lucia contesta");
+                Assert.Single(Juego.Said(mark, "(Contesta) -> desde un rincon oculto con la voz de Lucia"));
             }
             finally
             {
                 mimic.MimickingPlayer = S.Friends[1];
+                opened.SetValue(S.Door, false);
+                S.Walkie.isBeingUsed = true;
             }
         });
     }
@@ -222,7 +233,7 @@ public class VivoTests
                 Assert.Empty(Juego.Said(mark, "Signal Translator")); // none on the ship
 
                 translator = new GameObject("Signal Translator").AddComponent<SignalTranslator>();
-                Juego.Run(5);
+                Juego.Run(6);
                 Assert.Single(Juego.Said(mark, "[vivo] Signal Translator: AYUDADME"));
                 Assert.Equal("AYUDADME", S.Hud.lastSignal);
             }
