@@ -53,6 +53,13 @@ internal static class Juego
         player.deadBody = null;
     }
 
+    /// An enemy gone from the round, as when it despawns.
+    internal static void Remove(EnemyAI enemy)
+    {
+        Scene.Rounds.SpawnedEnemies.Remove(enemy);
+        UnityEngine.Object.Destroy(enemy.gameObject);
+    }
+
     /// Leaves the moon and lands again, as the ship does: the timers of the night start over.
     internal static void Land()
     {

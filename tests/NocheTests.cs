@@ -21,12 +21,6 @@ public class NocheTests
         return bracken;
     }
 
-    private static void Remove(EnemyAI enemy)
-    {
-        S.Rounds.SpawnedEnemies.Remove(enemy);
-        UnityEngine.Object.Destroy(enemy.gameObject);
-    }
-
     [Fact] // J10
     public void ElBrackenHablaSegunElMomento()
     {
@@ -66,7 +60,7 @@ public class NocheTests
         }
         finally
         {
-            Remove(bracken);
+            Juego.Remove(bracken);
             Plugin.BrackenAggressive.Value = true;
         }
     }
@@ -114,7 +108,7 @@ public class NocheTests
         }
         finally
         {
-            Remove(bracken);
+            Juego.Remove(bracken);
             Plugin.BrackenPatience.Value = 120f;
             Plugin.BrackenAggressive.Value = true;
         }
@@ -260,7 +254,7 @@ public class NocheTests
         finally
         {
             S.Round.shipIsLeaving = false;
-            Remove(bracken);
+            Juego.Remove(bracken);
             Juego.Revive(mati);
             Juego.Land();
         }

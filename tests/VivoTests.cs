@@ -205,11 +205,7 @@ public class VivoTests
             {
                 Plugin.ForbiddenWords.Value = "bracken=Flowerman, jester=Jester";
                 S.Host.isInsideFactory = true;
-                foreach (EnemyAI e in S.Rounds.SpawnedEnemies.Skip(brackens).ToList())
-                {
-                    S.Rounds.SpawnedEnemies.Remove(e);
-                    UnityEngine.Object.Destroy(e.gameObject);
-                }
+                foreach (EnemyAI e in S.Rounds.SpawnedEnemies.Skip(brackens).ToList()) Juego.Remove(e);
             }
         });
     }
