@@ -28,7 +28,7 @@ internal static class Juego
             "Efectos/76561198000000002/nombre__valnorio", "Efectos/76561198000000003/llamada__oye", "Efectos/76561198000000003/ayuda__socorro" }
             .Concat(new[] { "acecho", "pillado", "persecucion", "muerte", "arrastre" }.Select(m => "Monstruos/Bracken/" + m + "/" + m)))
             Wav(Mirage("Centralizado", f + ".wav"), 1f);
-        File.WriteAllText(Mirage("Centralizado", "Efectos", "nombres.txt"), "76561198000000002/nombre__valnorio|Valnorio\n");
+        File.WriteAllText(Mirage("Centralizado", "Efectos", "nombres.txt"), "76561198000000002/nombre__valnorio.wav|Valnorio\n");
         foreach (string f in new[] { "76561198000000003/aqui__estoy", "76561198000000002/aqui__voy" })
             Wav(Mirage("Centralizado", "Respuestas", f + ".wav"), 1f);
         foreach (string f in new[] { "Centralizado/Activas/76561198000000003/oye", "Centralizado/Activas/76561198000000003/socorro", "Recording/ven",

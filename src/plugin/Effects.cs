@@ -559,7 +559,7 @@ namespace MirageVoces
             }
             string root = Path.Combine(Plugin.MirageDir, "Centralizado");
             Read(Path.Combine(root, "Respuestas", "nombres.txt"), Path.Combine(root, "Respuestas"), ".wav", true);
-            Read(Path.Combine(root, "Efectos", "nombres.txt"), Path.Combine(root, "Efectos"), ".wav", false);
+            Read(Path.Combine(root, "Efectos", "nombres.txt"), Path.Combine(root, "Efectos"), "", false);
             return found;
         }
 
