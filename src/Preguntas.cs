@@ -129,8 +129,9 @@ namespace MirageVoces
                 pos++;
             }
             // El monstruo justo detrás, con un par de huecos de margen; cuenta sonar parecido
+            int n = monster.Split(' ').Length;
             for (int i = pos; i < words.Length && i < pos + 3; i++)
-                if (words[i] == monster || SoundsLike(words[i], monster)) return true;
+                if (string.Join(" ", words.Skip(i).Take(n)) == monster || SoundsLike(words[i], monster)) return true;
             return false;
         }
 

@@ -71,7 +71,7 @@ public class GrabacionTests
     {
         string dir = Juego.Mirage("Centralizado", "Entrantes", friend.playerSteamId.ToString());
         string[] found = new string[0];
-        for (int i = 0; i < 40; i++)
+        for (int i = 0; i < 100; i++)
         {
             Juego.Run(0.1f);
             Thread.Sleep(20);

@@ -99,6 +99,15 @@ public class NocheTests
             Juego.Run(6);
             Assert.Single(Juego.Said(mark, "s acechando)"));
 
+            // stalking that stopped a while ago doesn't count when it starts again
+            bracken.currentBehaviourStateIndex = 0;
+            Juego.Run(2);
+            bracken.transform.position = new Vector3(0, 0, 50);
+            Juego.Run(6);
+            bracken.transform.position = new Vector3(0, 0, 10);
+            Juego.Run(1);
+            Assert.Single(Juego.Said(mark, "s acechando)"));
+
             Plugin.BrackenAggressive.Value = false;
             bracken.currentBehaviourStateIndex = 0;
             mark = Juego.Mark();

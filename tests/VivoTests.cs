@@ -63,7 +63,7 @@ public class VivoTests
             Assert.True(HostBridge.IsRunning());
             File.AppendAllText(Path.Combine(vivo, "dictado.txt"), "76561198000000002: hola desde la nave\n");
             string log = Path.Combine(vivo, "servidor.log");
-            for (int i = 0; i < 100 && (Juego.Said(mark, "[vivo] Mati: hola desde la nave").Length == 0 || !File.ReadAllText(log).Contains("Mati: hola")); i++)
+            for (int i = 0; i < 100 && (Juego.Said(mark, "[vivo] Mati: hola desde la nave").Length == 0 || !File.Exists(log) || !File.ReadAllText(log).Contains("Mati: hola")); i++)
             {
                 Juego.Run(0.1f);
                 Thread.Sleep(50);
@@ -200,6 +200,9 @@ public class VivoTests
                 Plugin.ForbiddenWords.Value = "jester=Jester";
                 Hear(S.Host, "que venga el jester");
                 Assert.Single(Juego.Said(mark, "Palabra prohibida 'jester': no existe el monstruo 'Jester'."));
+                Plugin.ForbiddenWords.Value = "hoarding bug=Hoarder";
+                Hear(S.Host, "que venga el hoarding bug");
+                Assert.Single(Juego.Said(mark, "Palabra prohibida 'hoarding bug': no existe el monstruo 'Hoarder'."));
             }
             finally
             {

@@ -43,6 +43,7 @@ namespace MirageVoces
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+            server?.Dispose(); // el anterior, si se cayó
             server = process;
         }
 
@@ -53,6 +54,7 @@ namespace MirageVoces
                 server.Kill();
                 Plugin.Log.LogInfo("Whisper en vivo parado.");
             }
+            server?.Dispose();
             server = null;
         }
     }

@@ -91,7 +91,8 @@ namespace MirageVoces {
             PlayerControllerB prey = bracken.targetPlayer;
             bool hunting = prey != null && !prey.isPlayerDead
                 && Vector3.Distance(prey.transform.position, bracken.transform.position) < 30f;
-            if (hunting && st.HuntingSince < 0) st.HuntingSince = now;
+            if (!hunting) st.HuntingSince = -1;
+            else if (st.HuntingSince < 0) st.HuntingSince = now;
             if (caught) st.Catches++;
 
             string reason = null;

@@ -166,6 +166,7 @@ namespace MirageVoces
             for (int i = 0; i < data.Length; i++) data[i] = BitConverter.ToInt16(pcm, i * 2) / 32768f;
             AudioClip clip = AudioClip.Create("MirageVoces", data.Length, 1, rate, false);
             clip.SetData(data, 0);
+            UnityEngine.Object.Destroy(clip, clip.length + footsteps * 0.5f + 2f); // once played, footsteps or walkie click first
 
             if (kind == Kind.Body)
             {
@@ -528,7 +529,7 @@ namespace MirageVoces
             if (Time.unscaledTime >= nextNamesRefresh) { nextNamesRefresh = Time.unscaledTime + 15f; names = ReadNames(); }
             string who = LiveSpeech.Normalize(target.playerUsername);
             string targetKey = KeyFor(round, target);
-            Dictionary<string, PlayerControllerB> owners = players.Where(p => p != target).ToDictionary(p => KeyFor(round, p));
+            Dictionary<string, PlayerControllerB> owners = players.Where(p => p != target).GroupBy(p => KeyFor(round, p)).ToDictionary(g => g.Key, g => g.First());
             List<(string owner, string wav, string who, bool shortName)> matches = names.Where(n =>
                 LiveSpeech.Normalize(n.who) == who && n.owner != targetKey && owners.ContainsKey(n.owner) && File.Exists(n.wav)).ToList();
             if (matches.Count == 0) return null;
