@@ -9,17 +9,17 @@ using UnityEngine;
 
 namespace MirageVoces
 {
-    // Acto 5: el dictado del jugador se escucha en vivo y reacciona al momento.
+    // El dictado del jugador se escucha en vivo y reacciona al momento.
     // Python mantiene cargado Whisper y suelta cada frase reconocida como una
     // linea JSON en Centralizado/Vivo/resultados.jsonl; este fichero reacciona a ellas:
     //   1. una pregunta se contesta con la voz de otro jugador (monstruo, puerta, walkie o rincon oculto);
     //   2. cada cierto tiempo una frase reciente sale, abreviada, por el Signal Translator;
     //   3. si suena a una palabra prohibida, aparece su monstruo (con espera y un maximo por luna);
-    //   4. la frase de prueba suena, en este moon, en todos los sitios que conozco.
+    //   4. la frase de prueba suena, en esta luna, en todos los sitios que conozco.
     internal static class LiveSpeech
     {
-        private static readonly System.Collections.Generic.Dictionary<string, float> lastForbidden = new System.Collections.Generic.Dictionary<string, float>();
-        private static readonly System.Collections.Generic.Dictionary<string, int> forbiddenThisMoon = new System.Collections.Generic.Dictionary<string, int>();
+        private static readonly Dictionary<string, float> lastForbidden = new Dictionary<string, float>();
+        private static readonly Dictionary<string, int> forbiddenThisMoon = new Dictionary<string, int>();
 
         private static float nextLaunchTry;
         private static float nextHeartbeat;
@@ -174,8 +174,7 @@ namespace MirageVoces
             Plugin.Log.LogDebug("[vivo] " + speaker.playerUsername + ": " + heard.Text);
 
             // Solo se reacciona en la luna.
-            bool fromRound = round.inShipPhase || !round.shipHasLanded;
-            if (fromRound) return;
+            if (round.inShipPhase || !round.shipHasLanded) return;
 
             if (speaker == round.localPlayerController && IsTestPhrase(heard.Norm))
             {
@@ -234,7 +233,7 @@ namespace MirageVoces
             pending.Add((UnityEngine.Time.time + Range(0.4f, 0.9f), () => Answer(round, asker, voices, types, intent, named, heard.Text, 0)));
         }
 
-        private static void Answer(StartOfRound round, GameNetcodeStuff.PlayerControllerB asker,
+        private static void Answer(StartOfRound round, PlayerControllerB asker,
             List<PlayerControllerB> voices, string[] types, Intent intent, bool named, string question, int attempt)
         {
             if (asker == null || asker.isPlayerDead) return;
