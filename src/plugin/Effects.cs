@@ -105,7 +105,7 @@ namespace MirageVoces
 
         private const string MessageName = "MirageVoces.Efecto";
 
-        private static Unity.Netcode.CustomMessagingManager registeredOn;
+        private static CustomMessagingManager registeredOn;
 
         /// Re-registers on each connection: handlers died with the previous CustomMessagingManager.
         internal static void EnsureRegistered(NetworkManager net)
@@ -246,7 +246,7 @@ namespace MirageVoces
         {
             src.clip = clip;
             src.PlayDelayed(delay);
-            UnityEngine.Object.Destroy(src.gameObject, delay + clip.length / UnityEngine.Mathf.Max(0.1f, src.pitch) + 1f);
+            UnityEngine.Object.Destroy(src.gameObject, delay + clip.length / Mathf.Max(0.1f, src.pitch) + 1f);
         }
 
         private static IEnumerator WalkieRoutine(WalkieTalkie walkie, AudioSource src, AudioClip clip)
@@ -344,8 +344,7 @@ namespace MirageVoces
             if (pool.Count == 0) pool = players.Where(p => Library.Has(KeyFor(round, p))).ToList();
             if (pool.Count == 0) return;
             PlayerControllerB p = pool[random.Next(pool.Count)];
-            string[] cats = WalkieCats;
-            Clip clip = Library.Pick(KeyFor(round, p), cats);
+            Clip clip = Library.Pick(KeyFor(round, p), WalkieCats);
             if (clip == null) return;
             Send(Kind.Walkie, Vector3.zero, p.playerClientId, 0, clip);
             Plugin.Log.LogInfo("[efecto] walkie falso con la voz de " + p.playerUsername + ".");
@@ -364,8 +363,7 @@ namespace MirageVoces
                 (p.isPlayerDead || Vector3.Distance(p.transform.position, pos) > 25f)).ToList();
             if (speakers.Count == 0) return;
             PlayerControllerB p = speakers[random.Next(speakers.Count)];
-            string[] cats = DoorCats;
-            if (DoorNear(round, target, p, cats))
+            if (DoorNear(round, target, p, DoorCats))
             {
                 Plugin.Log.LogInfo("[efecto] voz de " + p.playerUsername + " tras una puerta cerca de " + target.playerUsername + ".");
                 Events.Log("puerta", p.playerUsername, target.playerUsername, null, null);
@@ -484,7 +482,7 @@ namespace MirageVoces
             string path = Library.PickAnyPath(KeyFor(round, p), cats);
             if (path == null) return null;
             Clip clip = ReadWavFile(path);
-            return clip != null ? ((string path, Clip clip)?)(path, clip) : null;
+            return clip != null ? (path, clip) : null;
         }
 
         /// Whether this voice has any of the given phrases – peeks without moving the
@@ -601,7 +599,7 @@ namespace MirageVoces
 
         private static float Range(float a, float b)
         {
-            return UnityEngine.Mathf.Min(a, b) + (float)random.NextDouble() * UnityEngine.Mathf.Abs(b - a);
+            return Mathf.Min(a, b) + (float)random.NextDouble() * Mathf.Abs(b - a);
         }
 
         /// One phrase's pcm + rate, or null when it can't be read.

@@ -8,7 +8,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using Random = System.Random;
 
 namespace MirageVoces;
 
@@ -48,8 +47,7 @@ internal class Runner : MonoBehaviour
             Effects.EnsureRegistered(net);
             StartOfRound round = StartOfRound.Instance;
             bool meHost = net != null && net.IsListening && net.IsHost && round != null && round.localPlayerController != null;
-            bool recording = meHost && Plugin.RecordFriends.Value;
-            VoiceCapture.Active = recording;
+            VoiceCapture.Active = meHost && Plugin.RecordFriends.Value;
 
             if (Plugin.HideNames.Value)
             {
