@@ -15,7 +15,7 @@ public class EfectosTests
 
     public EfectosTests() => Assert.NotNull(Juego.Scene); // loads the plug-in on the first test
 
-    [Fact] // J3
+    [Fact]
     public void LosFicherosDeJugadoresSeMantienen()
     {
         PlayerControllerB mati = S.Friends[0], lucia = S.Friends[1];
@@ -38,7 +38,7 @@ public class EfectosTests
         }
     }
 
-    [Fact] // J4
+    [Fact]
     public void LosNombresSeOcultanTambienEnUnCliente()
     {
         try
@@ -54,7 +54,7 @@ public class EfectosTests
         }
     }
 
-    [Fact] // J5
+    [Fact]
     public void UnImitadorHablaConLasFrasesCuradasDelAmigo()
     {
         var stream = S.Mimic.GetComponent<AudioStream.AudioStream>();
@@ -80,7 +80,7 @@ public class EfectosTests
         }
     }
 
-    [Fact] // J6
+    [Fact]
     public void ElCadaverSusurraFrasesDelMuerto()
     {
         PlayerControllerB lucia = S.Friends[1];
@@ -102,7 +102,7 @@ public class EfectosTests
         }
     }
 
-    [Fact] // J7
+    [Fact]
     public void ElWalkieTransmiteUnaVozFalsa()
     {
         try
@@ -134,7 +134,7 @@ public class EfectosTests
         }
     }
 
-    [Fact] // J8
+    [Fact]
     public void UnaVozLejanaSuenaTrasUnaPuertaCerrada()
     {
         var opened = AccessTools.Field(typeof(DoorLock), "isDoorOpened");
@@ -167,7 +167,7 @@ public class EfectosTests
         }
     }
 
-    [Fact] // J9
+    [Fact]
     public void CadaEfectoLlegaALosClientes()
     {
         var messages = S.Network.CustomMessagingManager.Sent;

@@ -10,7 +10,7 @@ namespace MirageVoces.Tests;
 
 public class GrabacionTests
 {
-    [Fact] // J1
+    [Fact]
     public void ElPluginCargaConLaConfigYElRunnerNoFalla()
     {
         Scene scene = Juego.Scene;
@@ -26,7 +26,7 @@ public class GrabacionTests
         Assert.NotNull(scene.Round);
     }
 
-    [Fact] // J2
+    [Fact]
     public void LaVozDeUnAmigoSeGuardaPorFrases()
     {
         PlayerControllerB mati = Juego.Scene.Friends[0], lucia = Juego.Scene.Friends[1];

@@ -21,7 +21,7 @@ public class NocheTests
         return bracken;
     }
 
-    [Fact] // J10
+    [Fact]
     public void ElBrackenHablaSegunElMomento()
     {
         Plugin.BrackenAggressive.Value = false;
@@ -65,7 +65,7 @@ public class NocheTests
         }
     }
 
-    [Fact] // J11
+    [Fact]
     public void ElBrackenAgresivoSeEnfada()
     {
         FlowermanAI bracken = Bracken(new Vector3(0, 0, 10));
@@ -123,7 +123,7 @@ public class NocheTests
         }
     }
 
-    [Fact] // J12
+    [Fact]
     public void TrasMorirSeRepitenLasUltimasPalabras()
     {
         PlayerControllerB mati = S.Friends[0], lucia = S.Friends[1];
@@ -167,7 +167,7 @@ public class NocheTests
         Assert.Null(Effects.LatestClip("nadie", death.AddSeconds(-90), death));
     }
 
-    [Fact] // J13
+    [Fact]
     public void QuienSeQuedaSoloOyeSusurros()
     {
         PlayerControllerB mati = S.Friends[0];
@@ -206,7 +206,7 @@ public class NocheTests
         }
     }
 
-    [Fact] // J14
+    [Fact]
     public void LaVozDeUnMuertoSuenaPorElAltavoz()
     {
         PlayerControllerB lucia = S.Friends[1];
@@ -236,7 +236,7 @@ public class NocheTests
         }
     }
 
-    [Fact] // J15
+    [Fact]
     public void LaNocheQuedaEnElRegistroDeEventos()
     {
         PlayerControllerB mati = S.Friends[0];

@@ -44,7 +44,7 @@ public class VivoTests
         }
     }
 
-    [Fact] // J16
+    [Fact]
     public void ElServidorEnVivoArrancaLateYSePara()
     {
         string vivo = Juego.Mirage("Centralizado", "Vivo");
@@ -84,7 +84,7 @@ public class VivoTests
         }
     }
 
-    [Fact] // J17
+    [Fact]
     public void QuienNoPuedeContestarRespondeConSuVozGrabada()
     {
         var mimic = S.Mimic.GetComponent<MimicPlayer.MimicPlayer>();
@@ -134,7 +134,7 @@ public class VivoTests
         });
     }
 
-    [Fact] // J18
+    [Fact]
     public void LaFraseDePruebaSuenaEnTodosLosSitios()
     {
         var mimic = S.Mimic.GetComponent<MimicPlayer.MimicPlayer>();
@@ -169,7 +169,7 @@ public class VivoTests
         });
     }
 
-    [Fact] // J19
+    [Fact]
     public void UnaPalabraProhibidaTraeASuMonstruo()
     {
         int brackens = S.Rounds.SpawnedEnemies.Count;
@@ -213,7 +213,7 @@ public class VivoTests
         });
     }
 
-    [Fact] // J20
+    [Fact]
     public void ElSignalTranslatorMuestraAlgoDichoDeVerdad()
     {
         PlayerControllerB lucia = S.Friends[1];
